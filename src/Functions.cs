@@ -117,8 +117,8 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
         }
 
         /// <summary>
-        /// Writes the XML through an XmlWriter, which emits UTF-8 by default, and reads the buffer
-        /// while the writer is still open; unflushed output would be cut off.
+        /// Writes the XML through an XmlWriter as UTF-8 without a byte order mark, so the string
+        /// starts with the XML declaration and can be read back by Get_ModelFromString.
         /// </summary>
         public static string Get_StringFromModel(Type type, object? data)
         {
@@ -127,7 +127,7 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
                 XmlSerializer serializer = new XmlSerializer(type);
                 using (var stream = new MemoryStream())
                 {
-                    using (var xmlWriter = System.Xml.XmlWriter.Create(stream))
+                    using (var xmlWriter = System.Xml.XmlWriter.Create(stream, new System.Xml.XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
                     {
                         serializer.Serialize(xmlWriter, data);
                         return System.Text.Encoding.UTF8.GetString(stream.ToArray());
@@ -381,9 +381,7 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
             UTF8Encoding encoding = new UTF8Encoding();
             APIResult result = new APIResult();
 
-            // A null token is not equal to "", so a null token still adds a header reading just
-            // "Bearer ".
-            if (token != "")
+            if (!string.IsNullOrEmpty(token))
             {
                 req.Headers.Add("Authorization", "Bearer " + token);
             }
