@@ -9,6 +9,12 @@ namespace Galbelix.Utilities.KeyService.Shared.Models.Tests
         private readonly TestServer server = new TestServer { Reply = "pong" };
         private readonly Functions functions = new Functions();
 
+        public override void Dispose()
+        {
+            server.Dispose();
+            base.Dispose();
+        }
+
         [Fact]
         public async Task GetRequestWithBody_SendsBodyAndReturnsAnyReply()
         {

@@ -22,7 +22,7 @@ namespace Galbelix.Utilities.KeyService.Shared.Models.Tests
             return File.ReadAllText(Directory.GetCurrentDirectory() + "\\Log\\" + DateTime.Now.ToString("dd.MM.yyyy") + "\\GalbeLixCarrier.log");
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Directory.SetCurrentDirectory(previous);
             Directory.Delete(root, true);
