@@ -150,7 +150,7 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
             {
                 // Serialize the object to XML using MemoryStream & StreamWriter
                 var stream = new System.IO.MemoryStream(); // We dont need to use a using here! Disposing the StreamWriter should take care of this!
-                using (var sw = new System.IO.StreamWriter(stream, Encoding.UTF8)) // Disposing of sw should also close the underlying stream
+                using (var sw = new System.IO.StreamWriter(stream, new UTF8Encoding(false))) // Disposing of sw should also close the underlying stream
                 {
                     System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(obj.GetType());
                     serializer.Serialize(sw, obj);

@@ -18,9 +18,11 @@ namespace Galbelix.Utilities.KeyService.Shared.Models.Tests
         [Fact]
         public void ClassXml_RoundTripsDoorByRuntimeType_MalformedGivesNull()
         {
-            var back = Functions.Convert_XmlToClass<Door>(Functions.Convert_ClassToXml(door))!;
+            string xml = Functions.Convert_ClassToXml(door);
+            var back = Functions.Convert_XmlToClass<Door>(xml)!;
 
             Assert.Equal((door.Id, door.Name, door.DoorType), (back.Id, back.Name, back.DoorType));
+            Assert.StartsWith("<?xml", xml, StringComparison.Ordinal);
             Assert.Contains("<Door", Functions.Convert_ClassToXml<object>(door));
             Assert.Null(Functions.Convert_XmlToClass<Door>("<Door>"));
         }
