@@ -63,10 +63,11 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
                     // ACCESS RIGHTS
 
                     DirectoryInfo pathInfo = new DirectoryInfo(path);
-                    // Each newly created folder gets a rule granting full control to Everyone;
-                    // folders that already exist are left as they are.
+                    // Each newly created folder gets a rule that lets Everyone list it and add files
+                    // and folders to it, but not delete them or change its rules; folders that
+                    // already exist are left as they are.
                     DirectorySecurity pathAccessControl = pathInfo.GetAccessControl();
-                    pathAccessControl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+                    pathAccessControl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.ReadAndExecute | FileSystemRights.Write, AccessControlType.Allow));
                     pathInfo.SetAccessControl(pathAccessControl);
                 }
                 if (!Directory.Exists(path + date))
@@ -77,7 +78,7 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
 
                     DirectoryInfo pathInfo = new DirectoryInfo(path + date);
                     DirectorySecurity pathAccessControl = pathInfo.GetAccessControl();
-                    pathAccessControl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+                    pathAccessControl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.ReadAndExecute | FileSystemRights.Write, AccessControlType.Allow));
                     pathInfo.SetAccessControl(pathAccessControl);
                 }
 
