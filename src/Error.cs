@@ -96,15 +96,21 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
                 // If all 10 attempts failed, the entry is dropped without notice.
                 if (sw != null)
                 {
-                    sw.WriteLine("Datum: " + System.DateTime.Now.ToShortDateString());
-                    sw.WriteLine("Uhrzeit: " + System.DateTime.Now.ToLongTimeString());
-                    sw.WriteLine("Assembly: " + errorAssembly);
-                    sw.WriteLine("Klasse: " + errorClass);
-                    sw.WriteLine("Funktion: " + errorFunction);
-                    sw.WriteLine("Fehlernummer: " + errorNumber.ToString());
-                    sw.WriteLine("Fehlertext: " + errorMessage);
-                    sw.WriteLine("");
-                    sw.Close();
+                    try
+                    {
+                        sw.WriteLine("Datum: " + System.DateTime.Now.ToShortDateString());
+                        sw.WriteLine("Uhrzeit: " + System.DateTime.Now.ToLongTimeString());
+                        sw.WriteLine("Assembly: " + errorAssembly);
+                        sw.WriteLine("Klasse: " + errorClass);
+                        sw.WriteLine("Funktion: " + errorFunction);
+                        sw.WriteLine("Fehlernummer: " + errorNumber.ToString());
+                        sw.WriteLine("Fehlertext: " + errorMessage);
+                        sw.WriteLine("");
+                    }
+                    finally
+                    {
+                        sw.Close();
+                    }
                 }
             }
             catch
