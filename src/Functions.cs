@@ -195,14 +195,14 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
             {
                 try
                 {
-                    var client = new HttpClient();
-                    var request = new HttpRequestMessage
+                    using var client = new HttpClient();
+                    using var request = new HttpRequestMessage
                     {
                         Method = HttpMethod.Get,
                         RequestUri = new Uri(url),
                         Content = new StringContent(data, Encoding.UTF8, contentType) // contentType type parameter
                     };
-                    var response = await client.SendAsync(request);
+                    using var response = await client.SendAsync(request);
                     result.Response = await response.Content.ReadAsStringAsync();
                     // The status code is not checked, so an error response body is returned as
                     // Response.
@@ -271,7 +271,7 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
                     if (data != null)
                     {
                         Error.WriteProtocol(MethodBase.GetCurrentMethod()!.DeclaringType!.Assembly.GetName().Name!, MethodBase.GetCurrentMethod()!.DeclaringType!.Name, MethodBase.GetCurrentMethod()!.Name,
-                                            "Request: " + data?.ToString()
+                                            "Request: " + Encoding.UTF8.GetString(data)
                                            );
 
                         webRequest.ContentLength = data.Length;
