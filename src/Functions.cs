@@ -209,18 +209,17 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
                     return result;
                 }
 
-                catch (WebException Wcp)
+                catch (WebException webException)
                 {
-                    string message = Wcp.Message;
                     // This matches the German runtime text for a failed SSL/TLS channel exactly;
                     // with any other language or wording the error text is stored instead.
-                    if (message == "Die Anfrage wurde abgebrochen: Es konnte kein geschützter SSL/TLS-Kanal erstellt werden..")
+                    if (webException.Message == "Die Anfrage wurde abgebrochen: Es konnte kein geschützter SSL/TLS-Kanal erstellt werden..")
                     {
 
                     }
                     else
                     {
-                        result.ErrorMessage = Wcp.Message;
+                        result.ErrorMessage = webException.Message;
                     }
                 }
                 catch (Exception)
@@ -294,19 +293,18 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
                         return result;
                     }
                 }
-                catch (WebException Wcp)
+                catch (WebException webException)
                 {
-                    string message = Wcp.Message;
-                    if (message == "Die Anfrage wurde abgebrochen: Es konnte kein geschützter SSL/TLS-Kanal erstellt werden..")
+                    if (webException.Message == "Die Anfrage wurde abgebrochen: Es konnte kein geschützter SSL/TLS-Kanal erstellt werden..")
                     {
-                        Error.WriteProtocol(MethodBase.GetCurrentMethod()!.DeclaringType!.Assembly.GetName().Name!, MethodBase.GetCurrentMethod()!.DeclaringType!.Name, MethodBase.GetCurrentMethod()!.Name, Wcp.Message);
+                        Error.WriteProtocol(MethodBase.GetCurrentMethod()!.DeclaringType!.Assembly.GetName().Name!, MethodBase.GetCurrentMethod()!.DeclaringType!.Name, MethodBase.GetCurrentMethod()!.Name, webException.Message);
                     }
                     else
                     {
-                        using (var errorResponse = Wcp.Response)
+                        using (var errorResponse = webException.Response)
                         {
-                            // Wcp.Response is null for transport failures such as DNS errors, so
-                            // only then does the message fall back to Wcp.Message.
+                            // webException.Response is null for transport failures such as DNS errors,
+                            // so only then does the message fall back to webException.Message.
                             var httpResponse = (HttpWebResponse?)errorResponse;
 
                             if (httpResponse != null)
@@ -322,7 +320,7 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
                             // APIResult starting it empty.
                             if (result.ErrorMessage == "")
                             {
-                                result.ErrorMessage = Wcp.Message;
+                                result.ErrorMessage = webException.Message;
                             }
 
                             Error.WriteProtocol(MethodBase.GetCurrentMethod()!.DeclaringType!.Assembly.GetName().Name!, MethodBase.GetCurrentMethod()!.DeclaringType!.Name, MethodBase.GetCurrentMethod()!.Name, result.ErrorMessage);
@@ -477,16 +475,15 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
                         return result;
                     }
                 }
-                catch (WebException Wcp)
+                catch (WebException webException)
                 {
-                    string message = Wcp.Message;
-                    if (message == "Die Anfrage wurde abgebrochen: Es konnte kein geschützter SSL/TLS-Kanal erstellt werden..")
+                    if (webException.Message == "Die Anfrage wurde abgebrochen: Es konnte kein geschützter SSL/TLS-Kanal erstellt werden..")
                     {
-                        Error.WriteProtocol(MethodBase.GetCurrentMethod()!.DeclaringType!.Assembly.GetName().Name!, MethodBase.GetCurrentMethod()!.DeclaringType!.Name, MethodBase.GetCurrentMethod()!.Name, Wcp.Message);
+                        Error.WriteProtocol(MethodBase.GetCurrentMethod()!.DeclaringType!.Assembly.GetName().Name!, MethodBase.GetCurrentMethod()!.DeclaringType!.Name, MethodBase.GetCurrentMethod()!.Name, webException.Message);
                     }
                     else
                     {
-                        using (var errorResponse = Wcp.Response)
+                        using (var errorResponse = webException.Response)
                         {
                             var httpResponse = (HttpWebResponse?)errorResponse;
 
@@ -501,7 +498,7 @@ namespace Galbelix.Utilities.KeyService.Shared.Models
 
                             if (result.ErrorMessage == "")
                             {
-                                result.ErrorMessage = Wcp.Message;
+                                result.ErrorMessage = webException.Message;
                             }
 
                             Error.WriteProtocol(MethodBase.GetCurrentMethod()!.DeclaringType!.Assembly.GetName().Name!, MethodBase.GetCurrentMethod()!.DeclaringType!.Name, MethodBase.GetCurrentMethod()!.Name, result.ErrorMessage);
